@@ -1,0 +1,9 @@
+/// <summary>
+/// Overall licence status values.
+/// </summary>
+public enum LicenceStatus
+{
+    Ok,
+    Warning,
+    LimitExceeded
+}

@@ -1,0 +1,8 @@
+namespace OispRest.Models;
+public class GetSnhRequest
+{
+    /// <summary>
+    /// Omitted input yields Guid.Empty, since the Guid is not nullable.
+    /// </summary>
+    public Guid DoispAddress { get; set; }
+}

@@ -1,0 +1,9 @@
+namespace OispRest.Models;
+
+public class SetGenesisDeployedRequest
+{
+    /// <summary>
+    /// Omitted input yields Guid.Empty, since the Guid is not nullable.
+    /// </summary>
+    public Guid DoispAddress {get; set;}
+}

@@ -1,0 +1,60 @@
+namespace OispRest.SessionOutcome
+{
+    /// <summary>
+    /// Reasons a session failed. The values are explicit, so adding new codes at the end keeps
+    /// already stored values meaning the same thing. NOT_SET (0) is the default for an outcome with
+    /// no failure recorded.
+    /// </summary>
+    public enum SessionFailureType
+    {
+        NOT_SET = 0,
+        UNKNOWN = 1,
+        P_ASD_FROM_A_DOES_NOT_MATCH = 2,
+        P_ASD_FROM_B_DOES_NOT_MATCH = 3,
+        A_CANNOT_CONNECT_TO_B = 4,
+        A_CANNOT_CONNECT_TO_P = 5,
+        COULD_NOT_FIND_A_PROXY = 6,
+        COULD_NOT_CONNECT_TO_AGENT = 7,
+        A_ALREADY_IN_SESSION_WITH_B = 8,
+        A_ALREADY_IN_SESSION_WITH_P = 9,
+        B_ALREADY_IN_SESSION_WITH_A = 10,
+        B_IN_ANOTHER_SESSION_WITH_P = 11,
+        P_ALREADY_IN_SESSION_WITH_A = 12,
+        P_ALREADY_IN_SESSION_WITH_B = 13,
+        B_DOES_NOT_KNOW_A = 14,
+        A_PUBLIC_KEY_B_HASH_MISMATCH = 15,
+        A_BHASH_DID_NOT_MATCH = 16,
+        A_SALT_HASH_BACKEND_MISMATCH = 17,
+        MC_CHECK_SALT_HASH_A_FAILURE = 18,
+        MC_A_IS_NOT_IN_THE_DB = 19,
+        MC_B_IS_NOT_IN_THE_DB = 20,
+        MC_P_IS_NOT_IN_THE_DB = 21,
+        MC_COULD_NOT_CONNECT_TO_DB = 22,
+        MC_NO_KEYS_FOUND_FOR_AGENT = 23,
+        MC_FAILED_TO_GET_SERIAL_REQ = 24,
+        B_COMMITMENT_CHECK_FOR_A_FAILED = 25, 
+        P_COMMITMENT_CHECK_FOR_A_FAILED = 26, 
+        A_COMMITMENT_CHECK_FOR_B_FAILED = 27, 
+        P_COMMITMENT_CHECK_FOR_B_FAILED = 28, 
+        A_COMMITMENT_CHECK_FOR_P_FAILED = 29, 
+        B_COMMITMENT_CHECK_FOR_P_FAILED = 30,
+        P_NOT_ALL_COMMITMENTS_ARE_THE_SAME = 31, 
+        P_A_CLOCK_SYNC = 32,
+        A_B_CLOCK_SYNC = 33,
+        B_A_CLOCK_SYNC = 34,
+        P_B_CLOCK_SYNC = 35,
+        A_P_CLOCK_SYNC = 36,
+        B_P_CLOCK_SYNC = 37,
+        B_PUBLIC_KEY_A_HASH_MISMATCH = 38,
+        B_ASD_A_HASH_MISMATCH = 39,
+        FAILED_TO_CONNECT_TO_MC = 40,
+        B_A_HASH_DID_NOT_MATCH = 41,
+        P_ASD_A_HASH_DID_NOT_MATCH = 42,
+        P_ASD_B_HASH_DID_NOT_MATCH = 43,
+        P_A_IS_NOT_KNOWN = 44,
+        P_B_IS_NOT_KNOWN = 45,
+        B_ACM_HASH_MISMATCH = 46,
+        A_NOT_READY_TO_HANDLE_PROVISION_REQUEST = 47,
+        B_ACM_HASH_NO_RESPONSE_FROM_A = 48,
+    }
+}
