@@ -1,8 +1,7 @@
 using System.Security.Claims;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
-using SyverelRest;
-using SyverelRest.Crypto;
+using OispRest.Crypto;
 
 /// <summary>
 /// Never rejects a request: on missing headers, unknown user or bad key it continues

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Cryptography;
 using OispRest;
-using DdaRest.oisp;
 
 /// <summary>
 /// All actions require the Admin role, including the JavaScript config file.

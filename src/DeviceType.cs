@@ -22,4 +22,7 @@ public enum DeviceType
 
      [EnumMember(Value = "Genesis_Service")]
      GENESIS = 5,
+
+     [EnumMember(Value = "Fog")]
+     FOG = 6,
 }

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using SyverelRest;
 using System.Text.Json;
 using System.Text;
 using System.Security.Cryptography;

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using OispRest.Models;
-using DdaRest.oisp;
 
 namespace OispRest.Controllers
 {

@@ -1,8 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using DdaRest.api_key;
-using DdaRest.oisp;
+using OispRest.Models;
 using OtpNet;
 
 namespace OispRest.Controllers

@@ -4,8 +4,7 @@ using Microsoft.AspNetCore.Http;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
-using DdaRest.authentication;
-using DdaRest.oisp;
+using OispRest.Models;
 
 using OtpNet;
 

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using OispRest.Services;
 
 namespace OispRest.Controllers;
 

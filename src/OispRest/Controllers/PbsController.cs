@@ -3,8 +3,6 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using OispRest.Attributes;
-using OispRest.Constants;
-using OispRest.Data;
 using OispRest.DTOs;
 using OispRest.Models;
 

@@ -1,0 +1,5 @@
+public class LicenceStatusDto
+{
+    public LicenceStatus Status { get; set; }
+    public required string Message { get; set; }
+}
