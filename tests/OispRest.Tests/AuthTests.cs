@@ -42,4 +42,24 @@ public class AuthTests(AppFixture app)
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/auth/logout", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/devices")).StatusCode);
     }
+
+    [Fact]
+    public async Task ApiKeys_OneARole_OpenMc_WrongCodeOrKeyAnswers401()
+    {
+        var keys = await app.GenerateKeysAsync();
+        Assert.Equal(new[] { "Admin", "MC", "PBS" }, keys.Keys.Order());
+
+        var mc = app.SystemClient("MC", keys["MC"]);
+        int devices;
+        using (var db = app.Db())
+            devices = db.Devices.Count();
+        Assert.Equal(devices, (await (await mc.GetAsync("/api/mc/get-device-count")).Json()).GetProperty("deviceCount").GetInt32());
+
+        var wrongCode = await app.Admin.GetAsync("/api/api-key/generate-all-api-keys?totp=" + AppFixture.WrongCode(app.TotpSecret));
+        Assert.Equal(HttpStatusCode.Unauthorized, wrongCode.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await mc.GetAsync("/api/mc/get-device-count")).StatusCode);
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.SystemClient("MC", keys["PBS"]).GetAsync("/api/mc/get-device-count")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.SystemClient("PBS", keys["PBS"]).GetAsync("/api/mc/get-device-count")).StatusCode);
+    }
 }

@@ -108,7 +108,8 @@ namespace OispRest.Controllers
                     var claims = new List<Claim>
                     {
                         new Claim(ClaimTypes.Name, user.Username),
-                        new Claim(ClaimTypes.Role, user.Role.ToString()) // Ensures role-based security works
+                        new Claim(ClaimTypes.Role, user.Role.ToString()), // Ensures role-based security works
+                        new Claim("userId", user.Id.ToString())
                     };
 
                     var identity = new ClaimsIdentity(claims, "Cookies");
