@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Net;
+using System.Buffers.Binary;
 using OispRest.Controllers;
 using OispRest.Models;
 
@@ -206,10 +207,12 @@ public class DevicesController : ControllerBase
         for (int i = 0; i < 4; i++) networkBytes[i] &= maskBytes[i];
         var networkBase = new IPAddress(networkBytes);
 
-        // Fetch the highest local IP currently assigned
+        // Fetch the highest local IP currently assigned, compared as numbers, not as strings
         var maxIP = _context.Devices
             .Where(d => d.localEndpoint != null)
-            .Max(d => d.localEndpoint);
+            .Select(d => d.localEndpoint!)
+            .AsEnumerable()
+            .MaxBy(e => BinaryPrimitives.ReadUInt32BigEndian(IPAddress.Parse(e.Split('/')[0]).GetAddressBytes()));
 
         if (maxIP == null)
         {
