@@ -104,7 +104,7 @@ public class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
     /// <summary>Writes one line as the report server would, to the relay's connection.</summary>
     public async Task SendReportServerLineAsync(string line)
     {
-        _reportStream ??= new StreamWriter((await _reportServer.AcceptTcpClientAsync()).GetStream()) { AutoFlush = true };
+        _reportStream ??= new StreamWriter((await _reportServer.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10))).GetStream()) { AutoFlush = true };
         await _reportStream.WriteLineAsync(line);
     }
 
