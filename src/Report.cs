@@ -39,9 +39,9 @@ public class Report
         DateTime parsedTimestamp;
         if (!string.IsNullOrEmpty(timestampStr) && DateTime.TryParse(timestampStr, out parsedTimestamp))
         {
-            // The parsed value is relabelled as UTC without conversion, so an offset in the text
-            // may shift the stored instant.
-            parsedTimestamp = DateTime.SpecifyKind(parsedTimestamp, DateTimeKind.Utc);
+            // A timestamp without a designator is taken as UTC; one with an offset, which TryParse
+            // turns into local time, is converted back to UTC.
+            parsedTimestamp = parsedTimestamp.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(parsedTimestamp, DateTimeKind.Utc) : parsedTimestamp.ToUniversalTime();
         }
         else
         {

@@ -63,10 +63,23 @@ public class ParsingTests
     }
 
     [Fact]
-    public void Report_FromJson_TakesTheReceiveTimeWithoutATimestamp_AndThrowsWithoutAReport()
+    public void Report_FromJson_TakesTimestampsAsUtcInAnyZone_TheReceiveTimeWithoutOne_AndThrowsWithoutAReport()
     {
-        var stamped = Report.FromJson("""{"report":{"session_id":"s","timestamp":"2026-03-04T05:06:07"}}""");
-        Assert.Equal(("s", new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc)), (stamped.sessionId, stamped.timestamp));
+        // A server whose own zone is not UTC.
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var stamped = Report.FromJson("""{"report":{"session_id":"s","timestamp":"2026-03-04T05:06:07"}}""");
+            Assert.Equal(("s", new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc)), (stamped.sessionId, stamped.timestamp));
+            Assert.Equal(stamped.timestamp, Report.FromJson("""{"report":{"timestamp":"2026-03-04T07:06:07+02:00"}}""").timestamp);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
         var unstamped = Report.FromJson("""{"report":{"type":"X"}}""");
         Assert.InRange(unstamped.timestamp, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
         Assert.Equal("", unstamped.sessionId);
