@@ -55,5 +55,15 @@ public class ReportTests(AppFixture app)
             "event: report data: {\"type\":\"AUTHENTICATE\",\"success\":true}",
             "event: status data: {\"up\":true}",
         }, seen.Order());
+
+        // A browser that leaves is no longer written to.
+        var subscribers = (System.Collections.ICollection)typeof(OispRest.Controllers.TcpToSseRelay)
+            .GetField("_subscribers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        Assert.Single(subscribers);
+        reader.Dispose();
+        events.Dispose();
+        for (var tries = 0; subscribers.Count > 0 && tries < 50; tries++)
+            await Task.Delay(100);
+        Assert.Empty(subscribers);
     }
 }

@@ -23,8 +23,8 @@ public static class TcpToSseRelay
     private static Task? _runningTask;
 
     // Thread-safe collection of subscribers
-    private static readonly System.Collections.Concurrent.ConcurrentBag<Func<string, string, Task>> _subscribers =
-        new System.Collections.Concurrent.ConcurrentBag<Func<string, string, Task>>();
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<Func<string, string, Task>, byte> _subscribers =
+        new System.Collections.Concurrent.ConcurrentDictionary<Func<string, string, Task>, byte>();
 
     private static readonly object _connectionLock = new object();
     private static string _host = "";
@@ -233,9 +233,10 @@ public static class TcpToSseRelay
                         break;
                     }
                 }
-                catch (System.Text.Json.JsonException jsonEx)
+                catch (Exception jsonEx) when (jsonEx is System.Text.Json.JsonException or InvalidOperationException)
                 {
-                    // A malformed line is logged and skipped; the connection stays open.
+                    // A malformed line, one that is not an object or a report whose session_id is
+                    // not a string, is logged and skipped; the connection stays open.
                     Console.WriteLine($"JSON parsing error: {jsonEx.Message}");
                 }
             }
@@ -248,7 +249,7 @@ public static class TcpToSseRelay
         var tasks = new List<Task>();
 
         // Notify all registered subscribers about the new event
-        foreach (var subscriber in _subscribers)
+        foreach (var subscriber in _subscribers.Keys)
         {
             try
             {
@@ -360,7 +361,13 @@ public static class TcpToSseRelay
     // Public method to subscribe to messages for possible use in other parts of the app
     public static void Subscribe(Func<string, string, Task> callback)
     {
-        _subscribers.Add(callback);
+        _subscribers.TryAdd(callback, 0);
+    }
+
+    // Removes a callback given to Subscribe, as when its SSE connection ends
+    public static void Unsubscribe(Func<string, string, Task> callback)
+    {
+        _subscribers.TryRemove(callback, out _);
     }
 }
 
@@ -390,21 +397,24 @@ public class EventsController : ControllerBase
         var tcs = new TaskCompletionSource<bool>();
 
         // Handle app shutdown - this will complete when app is stopping
+        CancellationTokenRegistration stopping = default;
         if (lifetime != null)
         {
-            // Completes the connection's task on app shutdown so the response can finish.
-            lifetime.ApplicationStopping.Register(() => tcs.TrySetResult(true));
+            // Completes the connection's task on app shutdown so the response can finish; the
+            // registration is released when the connection ends.
+            stopping = lifetime.ApplicationStopping.Register(() => tcs.TrySetResult(true));
         }
 
         TcpToSseRelay.RegisterSseClient(tcs);
+        Func<string, string, Task>? subscriber = null;
 
         try
         {
             // Flush headers immediately
             await response.Body.FlushAsync();
 
-            // Subscribe to events
-            TcpToSseRelay.Subscribe(async (eventType, eventData) =>
+            // Subscribe to events, until the connection ends
+            subscriber = async (eventType, eventData) =>
             {
                 try
                 {
@@ -418,7 +428,8 @@ public class EventsController : ControllerBase
                     // If we fail to write, the client probably disconnected
                     tcs.TrySetResult(true);
                 }
-            });
+            };
+            TcpToSseRelay.Subscribe(subscriber);
 
             // Clean up when client disconnects
             HttpContext.RequestAborted.Register(() => tcs.TrySetResult(true));
@@ -428,6 +439,9 @@ public class EventsController : ControllerBase
         }
         finally
         {
+            if (subscriber != null)
+                TcpToSseRelay.Unsubscribe(subscriber);
+            stopping.Dispose();
             TcpToSseRelay.UnregisterSseClient(tcs);
         }
     }
