@@ -274,7 +274,8 @@ public class DevicesController : ControllerBase
         var ipParts = ipWithMask.Split('/');
         var cidrParts = cidr.Split('/');
 
-        var ip = IPAddress.Parse(ipParts[0]);
+        // A device address that does not parse is not in the range.
+        if (!IPAddress.TryParse(ipParts[0], out var ip)) return false;
         var network = IPAddress.Parse(cidrParts[0]);
         int prefixLength = int.Parse(cidrParts[1]);
 

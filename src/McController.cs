@@ -184,7 +184,7 @@ public IActionResult GetOrSetCsn([FromBody] CsnRequest? request)
     {
         // The length check and the hex-only pattern together require exactly 64 hex digits, with
         // no surrounding whitespace or prefix.
-        if (request.CSN.Length != 64 || !Regex.IsMatch(request.CSN, @"\A\b[0-9a-fA-F]+\b\Z"))
+        if (request.CSN.Length != 64 || !Regex.IsMatch(request.CSN, @"\A\b[0-9a-fA-F]+\b\z"))
             return BadRequest(new { Error = "Invalid CSN format. Expected a 64-character hexadecimal string." });
 
         // Stored in lower case so that equal values always compare equal whatever case the caller

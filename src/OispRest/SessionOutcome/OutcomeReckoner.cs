@@ -177,7 +177,7 @@ namespace OispRest.SessionOutcome
             {
                 // The MC address comes only from the MC's own report.
                 if (!string.IsNullOrEmpty(mc.host_address)) outcome.ip_mc = mc.host_address;
-                if (string.IsNullOrEmpty(outcome.a_address) && !string.IsNullOrEmpty(mc.b_address)) outcome.a_address = mc.b_address;
+                if (string.IsNullOrEmpty(outcome.a_address) && !string.IsNullOrEmpty(mc.a_address)) outcome.a_address = mc.a_address;
                 if (string.IsNullOrEmpty(outcome.agent_address) && !string.IsNullOrEmpty(mc.agent_address)) outcome.agent_address = mc.agent_address;
             }
 
