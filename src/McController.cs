@@ -120,7 +120,7 @@ public class McController : ControllerBase
                 // A missing device is reported as 200 with Active false, not 404, so callers can
                 // branch on the flag alone.
                 return Ok( new {Result = $"Device {request.DoispAddress} was not found", Active = false});
-            };
+            }
             return Ok(new {Result = $"Device {request.DoispAddress} is active", Active = true});
         }
         catch (DbException ex)
@@ -262,7 +262,6 @@ public IActionResult GetOrSetCsn([FromBody] CsnRequest? request)
     [HttpPost("command-requests/all")]
     public IActionResult GetAll()
     {
-        var result = _db.CommandRequests.ToList();
         return Ok(_db.CommandRequests.ToList());
     }
 

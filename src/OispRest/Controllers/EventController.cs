@@ -91,10 +91,8 @@ public static class TcpToSseRelay
                 return;
             }
 
-            var jsonString = jsonData;
-
             // Wrap the JSON data with the expected "report" property
-            var wrappedJson = $"{{\"report\":{jsonString}}}";
+            var wrappedJson = $"{{\"report\":{jsonData}}}";
 
             // Create a new scope to get a fresh DbContext
             using var scope = _serviceProvider.CreateScope();

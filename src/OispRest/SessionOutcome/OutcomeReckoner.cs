@@ -218,7 +218,6 @@ namespace OispRest.SessionOutcome
                     outcome.advice = advice_strings[SessionFailureType.A_ALREADY_IN_SESSION_WITH_P];
                     outcome.session_failure_type = SessionFailureType.A_ALREADY_IN_SESSION_WITH_P.ToString();
                     outcome.outcome_known = true;
-                    outcome.outcome_known = true;
                     didFindError = true;
                 }
             }
