@@ -221,7 +221,7 @@ public class DevicesController : ControllerBase
             return NextIP(firstAlloc);
         }
 
-        return NextIP(maxIP!);
+        return NextIP(maxIP);
     }
 
     // Utility to increment IP in CIDR and check range
@@ -437,8 +437,8 @@ public class DevicesController : ControllerBase
             DeviceType.AGENT,
             DeviceType.MC
             };
-        if (coreElements.Contains(device.deviceType!))
-            return StatusCode(403, new { message = $"Cannot Delete Core Backend Element." });
+        if (coreElements.Contains(device.deviceType))
+            return StatusCode(403, new { message = "Cannot Delete Core Backend Element." });
 
         int? groupid = device.groupId;
 
@@ -458,7 +458,7 @@ public class DevicesController : ControllerBase
                 .Where(d => d.groupId != null && ((d.groupId.Value & groupid.Value) != 0))
                 .Select(d => d.doispAddress)
                 .ToListAsync();
-            var deleteCommands = devicesInGroup.Select(addr => new OispRest.Models.CommandRequest
+            var deleteCommands = devicesInGroup.Select(addr => new CommandRequest
             {
                 DoispAddress = addr,
                 CommandType = "DELETE",

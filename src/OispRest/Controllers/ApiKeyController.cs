@@ -46,7 +46,7 @@ namespace OispRest.Controllers
             // hides which check failed.
             if (user is null || string.IsNullOrEmpty(user.OtpSecret)) return Unauthorized("Invalid Request");
 
-            var key = Base32Encoding.ToBytes(user.OtpSecret!);
+            var key = Base32Encoding.ToBytes(user.OtpSecret);
             var Totp = new Totp(key, step: 30, OtpHashMode.Sha1, totpSize: 6);
             
             // One 30-second step either side is accepted, so a code stays valid for about 90

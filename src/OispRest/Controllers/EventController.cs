@@ -383,7 +383,7 @@ public class EventsController : ControllerBase
     [HttpGet]
     public async Task Get()
     {
-        var lifetime = HttpContext.RequestServices.GetService(typeof(IHostApplicationLifetime)) as IHostApplicationLifetime;
+        var lifetime = HttpContext.RequestServices.GetService<IHostApplicationLifetime>();
 
         // Set up SSE headers
         var response = Response;

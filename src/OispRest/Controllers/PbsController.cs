@@ -301,7 +301,7 @@ public class PbsController : ControllerBase
         }
 
 
-        return Ok(new DResponse<string>($"ok"));
+        return Ok(new DResponse<string>("ok"));
     }
 
     /// <summary>
