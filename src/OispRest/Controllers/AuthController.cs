@@ -52,10 +52,8 @@ namespace OispRest.Controllers
                 // issued.
                 var otpKeyBytes = Base32Encoding.ToBytes(user.OtpSecret!);
 
-                var verificationWindow = new VerificationWindow(previous: 1, future: 1);
-
                 var totp = new Totp(otpKeyBytes, step: 30, OtpHashMode.Sha1, totpSize: 6);
-                if (!totp.VerifyTotp(request.totp, out _, verificationWindow))
+                if (!totp.VerifyTotp(request.totp, out _, VerificationWindow.RfcSpecifiedNetworkDelay))
                 {
                     return Unauthorized(new { error = "Invalid username, password or TOTP."});
                 }
