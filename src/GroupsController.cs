@@ -13,9 +13,9 @@ using OispRest.Controllers;
 public class GroupsController : ControllerBase
 {
     private readonly AppDbContext _context;
-    private readonly ILogger<AdminController> _logger;
+    private readonly ILogger<GroupsController> _logger;
 
-    public GroupsController(ILogger<AdminController> logger, AppDbContext context)
+    public GroupsController(ILogger<GroupsController> logger, AppDbContext context)
     {
         _logger = logger;
         _context = context;
@@ -24,8 +24,8 @@ public class GroupsController : ControllerBase
     [HttpGet]
     public async Task<IActionResult> Get()
     {
-        var devices = await _context.Groups.ToListAsync();
-        return Ok(devices);
+        var groups = await _context.Groups.ToListAsync();
+        return Ok(groups);
     }
 
     [HttpGet("{groupId}")]

@@ -138,7 +138,7 @@ public class McController : ControllerBase
     
 
     [HttpPost("get-device")]
-    public IActionResult getDevice([FromBody] GetSnhRequest request)
+    public IActionResult getDevice([FromBody] GetDeviceRequest request)
     {
         try
         {

@@ -39,19 +39,19 @@ namespace OispRest.Controllers
         {
             var userId = User.Claims.FirstOrDefault(c => c.Type == "userId")?.Value;
 
-            if (userId is null || !int.TryParse(userId, out var _userId)) return Unauthorized("Invalid Request");
+            if (userId is null || !int.TryParse(userId, out var parsedUserId)) return Unauthorized("Invalid Request");
 
-            User? user = await _db.Users.FindAsync(_userId);
+            User? user = await _db.Users.FindAsync(parsedUserId);
             // Users without an OTP secret cannot generate keys; the same message as a failed code
             // hides which check failed.
             if (user is null || string.IsNullOrEmpty(user.OtpSecret)) return Unauthorized("Invalid Request");
 
             var key = Base32Encoding.ToBytes(user.OtpSecret);
-            var Totp = new Totp(key, step: 30, OtpHashMode.Sha1, totpSize: 6);
+            var totp = new Totp(key, step: 30, OtpHashMode.Sha1, totpSize: 6);
             
             // One 30-second step either side is accepted, so a code stays valid for about 90
             // seconds.
-            if (Totp.VerifyTotp(request.totp, out _, VerificationWindow.RfcSpecifiedNetworkDelay) == false)
+            if (totp.VerifyTotp(request.totp, out _, VerificationWindow.RfcSpecifiedNetworkDelay) == false)
             {
                 return Unauthorized("Invalid Request");
             }

@@ -100,11 +100,11 @@ public class PbsController : ControllerBase
                 config["report_reader_ip"] = device.ipAddress;
 
                 // Get this server's IP on the connection
-                var remoteClientIpAddress = HttpContext.Connection.LocalIpAddress?.ToString();
+                var localIpAddress = HttpContext.Connection.LocalIpAddress?.ToString();
                 // Uses this server's local address on the connection, not the client's, as the
                 // single allowed reader IP; empty list when unknown.
-                config["report_reader_allowed_ips"] = remoteClientIpAddress != null
-                    ? new List<string> { remoteClientIpAddress }
+                config["report_reader_allowed_ips"] = localIpAddress != null
+                    ? new List<string> { localIpAddress }
                     : new List<string>();
             }
             else
