@@ -374,12 +374,6 @@ public static class TcpToSseRelay
 [Authorize(Roles = "Admin")]
 public class EventsController : ControllerBase
 {
-    public EventsController()
-
-    {
-
-    }
-
     [HttpGet]
     public async Task Get()
     {
